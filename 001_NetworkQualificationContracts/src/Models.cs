@@ -38,6 +38,19 @@ public sealed record QualificationPolicy
     public int UploadBytes { get; init; } = 16 * 1024 * 1024;
 }
 
+/// <summary>
+/// NewHire is the full qualification with an invitation token; QuickPreshift is the short check for
+/// a registered email. The later names are the ones the desktop windows use for the same two scans.
+/// </summary>
+public enum ScanMode
+{
+    NewHire,
+    QuickPreshift,
+    Full = NewHire,
+    Manual = NewHire,
+    Quick = QuickPreshift,
+}
+
 public sealed record UdpProbeConfiguration(
     bool Enabled,
     string Host,

@@ -3,6 +3,20 @@ using System.Collections.Generic;
 namespace NetworkQualification.Contracts;
 
 /// <summary>
+/// Unavailable is the name the evaluator reviews for a connection that could not be classified,
+/// which the inspector reports as Unknown.
+/// </summary>
+public enum ConnectionKind
+{
+    Unknown,
+    Ethernet,
+    WiFi,
+    Mobile,
+    Other,
+    Unavailable = Unknown,
+}
+
+/// <summary>
 /// Only the first eight values are required; the optional ones default to null or false, so a
 /// snapshot still builds when a platform lookup yields nothing. Null lists mean not collected.
 /// </summary>

@@ -29,6 +29,22 @@ public sealed record QualificationSubmission(
     ReliabilityMetrics Reliability,
     string ClientVersion);
 
+/// <summary>
+/// Pass, ConditionalPass and Fail are the result window's names for Passed, PassedWithWarnings and
+/// Failed; Superseded marks a result that a later test replaced.
+/// </summary>
+public enum QualificationOutcome
+{
+    Passed,
+    PassedWithWarnings,
+    Unknown,
+    Failed,
+    Superseded,
+    Pass = Passed,
+    ConditionalPass = PassedWithWarnings,
+    Fail = Failed,
+}
+
 public sealed record QualificationDecision(
     Guid TestId,
     QualificationOutcome Outcome,

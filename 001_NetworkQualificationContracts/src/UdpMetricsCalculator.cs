@@ -31,19 +31,19 @@ public static class UdpMetricsCalculator
             .ToArray();
 
         return new UdpQualityMetrics(
-            Success: hasResponses,
-            Message: hasResponses ? "UDP voice-quality probe completed." : "No UDP responses were received.",
+            Available: hasResponses,
+            Status: hasResponses ? "UDP voice-quality probe completed." : "No UDP responses were received.",
             DurationSeconds: durationSeconds,
             PacketsSent: packetsSent,
             PacketsReceivedByServer: packetsReceivedByServer,
-            PacketsReceivedByClient: packetsReceivedByClient,
+            EchoesReceivedByClient: packetsReceivedByClient,
             PercentLost(packetsSent, packetsReceivedByClient),
             PercentLost(packetsSent, packetsReceivedByServer),
             PercentLost(packetsReceivedByServer, packetsReceivedByClient),
-            AverageRoundTripMs: hasResponses ? roundTripSamplesMs.Average() : 0,
-            P95RoundTripMs: hasResponses ? Percentile(ordered, 0.95) : 0,
-            MaximumRoundTripMs: hasResponses ? ordered[^1] : 0,
-            AverageJitterMs: jitter.Length == 0 ? 0 : jitter.Average(),
+            AverageRttMs: hasResponses ? roundTripSamplesMs.Average() : 0,
+            P95RttMs: hasResponses ? Percentile(ordered, 0.95) : 0,
+            MaximumRttMs: hasResponses ? ordered[^1] : 0,
+            JitterMs: jitter.Length == 0 ? 0 : jitter.Average(),
             ServerObservedIpAddresses: serverObservedIpAddresses,
             SourceAddressChanged: sourceAddressChanged);
     }

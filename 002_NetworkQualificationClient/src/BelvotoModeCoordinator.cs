@@ -22,7 +22,7 @@ public static class BelvotoModeCoordinator
     private const long MaximumArchiveSourceBytes = 20L * 1024 * 1024;
     private const int MaximumLogFiles = 10;
 
-    public static async Task<int> RunAsync(string ingestionKey, CancellationToken cancellationToken)
+    public static async Task<int> RunAsync(string? ingestionKey, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(ingestionKey)) return 2;
         // Runs only from the per-user install folder, so copies started from elsewhere never

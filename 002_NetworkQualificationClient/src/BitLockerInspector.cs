@@ -44,3 +44,12 @@ internal sealed record BitLockerInspectionPayload(
     IReadOnlyList<string> Errors,
     IReadOnlyList<string>? DmaBlockingDevices = null,
     IReadOnlyList<string>? DmaAllowedBusOverrides = null);
+
+public static class BitLockerInspector
+{
+    private const string Pending = "BitLockerInspector is filled by issue 5.";
+    public static string GuidanceUrl => throw new NotImplementedException(Pending);
+    public static Task<DiskEncryptionReport> CaptureElevatedAsync(CancellationToken cancellationToken) => throw new NotImplementedException(Pending);
+    public static Task<DiskEncryptionReport> CaptureAsync(CancellationToken cancellationToken) => throw new NotImplementedException(Pending);
+    public static Task<int> RunElevatedWorkerAsync(string path) => throw new NotImplementedException(Pending);
+}

@@ -110,7 +110,7 @@ public static class CleanupLaunchCoordinator
         }
     }
 
-    public static async Task<int> RunElevatedWorkerAsync(string requestPath, CancellationToken cancellationToken)
+    public static async Task<int> RunElevatedWorkerAsync(string requestPath, CancellationToken cancellationToken = default)
     {
         CleanupLaunchRequest? request = null;
         string? statusPath = null;

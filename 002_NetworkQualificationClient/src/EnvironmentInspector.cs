@@ -47,27 +47,27 @@ public static class EnvironmentInspector
         var remoteSessionDetected = IsRemoteSession();
         var now = DateTimeOffset.Now;
         return new NetworkEnvironmentSnapshot(
-            Operating_System: Environment.OSVersion.VersionString,
-            Device_Name: Environment.MachineName,
-            Connection_Type: Classify(activeNetwork?.NetworkInterfaceType, mobileHotspotDetected),
-            Adapter_Name: activeNetwork?.Name ?? "Unknown",
-            Adapter_Description: activeNetwork?.Description ?? "Unknown",
-            Link_Speed_Mbps: Math.Max(0, (activeNetwork?.Speed ?? 0) / 1_000_000),
-            VPN_Detected: vpnDetected,
-            Mobile_Hotspot_Detected: mobileHotspotDetected,
-            Time_Zone: TimeZoneInfo.Local.Id,
-            UTC_Offset_Minutes: (int)TimeZoneInfo.Local.GetUtcOffset(now).TotalMinutes,
-            Region: GetRegionCode(),
-            Culture: CultureInfo.CurrentCulture.Name,
-            Proxy_Configured: proxyConfigured,
-            Proxy_Detail: proxyDetail,
-            VPN_Profiles: vpnProfiles,
-            DNS_Servers: activeNetworks.SelectMany(GetDnsServers).Distinct(StringComparer.Ordinal).ToArray(),
-            Default_Gateways: activeNetworks.SelectMany(GetDefaultGateways).Distinct(StringComparer.Ordinal).ToArray(),
-            Remote_Session_Detected: remoteSessionDetected,
-            Remote_Session_Type: remoteSessionDetected ? GetRemoteSessionType() : null,
-            Virtual_Machine_Detected: virtualMachineDetected,
-            Virtual_Machine_Detail: virtualMachineDetail);
+            WindowsVersion: Environment.OSVersion.VersionString,
+            MachineName: Environment.MachineName,
+            Connection: Classify(activeNetwork?.NetworkInterfaceType, mobileHotspotDetected),
+            InterfaceName: activeNetwork?.Name ?? "Unknown",
+            InterfaceDescription: activeNetwork?.Description ?? "Unknown",
+            InterfaceLinkSpeedMbps: Math.Max(0, (activeNetwork?.Speed ?? 0) / 1_000_000),
+            VpnDetected: vpnDetected,
+            MobileAdapterDetected: mobileHotspotDetected,
+            TimeZoneId: TimeZoneInfo.Local.Id,
+            UtcOffsetMinutes: (int)TimeZoneInfo.Local.GetUtcOffset(now).TotalMinutes,
+            RegionCode: GetRegionCode(),
+            CultureName: CultureInfo.CurrentCulture.Name,
+            ProxyConfigured: proxyConfigured,
+            ProxyDescription: proxyDetail,
+            VpnProfiles: vpnProfiles,
+            DnsServers: activeNetworks.SelectMany(GetDnsServers).Distinct(StringComparer.Ordinal).ToArray(),
+            DefaultGateways: activeNetworks.SelectMany(GetDefaultGateways).Distinct(StringComparer.Ordinal).ToArray(),
+            RemoteSessionDetected: remoteSessionDetected,
+            RemoteSessionType: remoteSessionDetected ? GetRemoteSessionType() : null,
+            VirtualMachineDetected: virtualMachineDetected,
+            VirtualMachineEvidence: virtualMachineDetail);
     }
 
     private static IReadOnlyList<string> FindVpnProfiles(IReadOnlyList<NetworkInterface> interfaces)

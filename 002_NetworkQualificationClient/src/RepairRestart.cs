@@ -6,6 +6,9 @@ using Microsoft.Win32;
 
 namespace NetworkQualification.Client;
 
+/// <summary>The repairs that span a Windows restart and can be resumed after it.</summary>
+public enum RepairKind { WindowsApp, Nrtc }
+
 internal static class RepairRestart
 {
     private const string RunOnce = @"Software\Microsoft\Windows\CurrentVersion\RunOnce";

@@ -5,9 +5,21 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using NetworkQualification.Contracts;
-using NetworkQualification.Client.Readiness;
 
 namespace NetworkQualification.Client;
+
+/// <summary>
+/// What the support bundle gathers; null ProcessServiceChecks or DiskEncryption mean none was run
+/// by the caller.
+/// </summary>
+public sealed record SupportCollectionOptions(
+    bool IncludeEventLogs,
+    bool IncludeGcba,
+    bool IncludeScreenAgent,
+    bool IncludeBelvotoLogs,
+    bool IncludeSrwInventory,
+    IReadOnlyList<SupportCheckResult>? ProcessServiceChecks,
+    DiskEncryptionReport? DiskEncryption);
 
 /// <summary>
 /// SizeBytes is the compressed zip length on disk, not the sum of item sizes.

@@ -2,6 +2,8 @@ using NetworkQualification.Contracts;
 
 namespace NetworkQualification.Client;
 
+public enum ThroughputPhase { Download, Upload }
+
 /// <summary>
 /// FractionComplete is a fraction, not a percentage; nothing here enforces its range.
 /// </summary>

@@ -18,5 +18,7 @@ public partial class WhenIWorkConnectionWindow : Window
         Closed += (_, _) => _http.Dispose();
     }
 
+    private void Test_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException("Test_Click is filled by issue 8.");
+
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 }
