@@ -169,7 +169,7 @@ public sealed class SupportClient : IDisposable
             ?? throw new InvalidOperationException("A support session has not been started.");
     }
 
-    private static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    internal static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         if (response.IsSuccessStatusCode)
         {
