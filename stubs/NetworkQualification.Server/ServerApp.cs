@@ -24,9 +24,19 @@ public static class ServerApp
         builder.Services.AddSingleton<QualificationSessions>();
         builder.Services.AddSingleton<UdpProbeListener>();
         builder.Services.AddHostedService(services => services.GetRequiredService<UdpProbeListener>());
+        builder.Services.AddSingleton(builder.Configuration.GetSection("Support").Get<SupportSettings>() ?? new SupportSettings());
+        builder.Services.AddSingleton<SupportSessions>();
+        builder.Services.AddSingleton(builder.Configuration.GetSection("Agents").Get<AgentSettings>() ?? new AgentSettings());
+        builder.Services.AddSingleton<AgentSessions>();
+        builder.Services.AddSingleton(builder.Configuration.GetSection("Belvoto").Get<BelvotoSettings>() ?? new BelvotoSettings());
 
         var app = builder.Build();
+        // Uploads, check runs, consents and BELVOTO reports are stored as files under this folder.
+        var dataDirectory = Path.GetFullPath(builder.Configuration["DataDirectory"] ?? "data", AppContext.BaseDirectory);
         app.MapQualificationRoutes();
+        app.MapSupportRoutes(dataDirectory);
+        app.MapAgentRoutes();
+        app.MapBelvotoRoutes(dataDirectory);
         return app;
     }
 
