@@ -200,10 +200,11 @@ public static class CleanupLaunchCoordinator
     };
 
     /// <summary>
-    /// The worker runs elevated, so it accepts only a cleanup-*.request file directly inside the
-    /// per-user support folder; full paths are compared so relative segments cannot escape it.
+    /// The worker runs elevated, so it accepts only a cleanup-*.request file (or the other elevated
+    /// workers' own prefix and extension) directly inside the per-user support folder; full paths
+    /// are compared so relative segments cannot escape it.
     /// </summary>
-    private static string ValidateRequestPath(string path)
+    internal static string ValidateRequestPath(string path, string prefix = "cleanup-", string extension = ".request")
     {
         var expectedDirectory = Path.GetFullPath(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -211,17 +212,17 @@ public static class CleanupLaunchCoordinator
             "Support"));
         var full = Path.GetFullPath(path);
         var name = Path.GetFileName(full);
-        if (!(name.StartsWith("cleanup-", StringComparison.OrdinalIgnoreCase) &&
-              full.EndsWith(".request", StringComparison.OrdinalIgnoreCase)) ||
+        if (!(name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
+              full.EndsWith(extension, StringComparison.OrdinalIgnoreCase)) ||
             !string.Equals(Path.GetDirectoryName(full), expectedDirectory, StringComparison.OrdinalIgnoreCase))
         {
-            throw new InvalidOperationException("The elevated cleanup request path was not recognized.");
+            throw new InvalidOperationException("The elevated request path was not recognized.");
         }
 
         return full;
     }
 
-    private static void ValidateServerUrl(string value)
+    internal static void ValidateServerUrl(string value)
     {
         // Requires HTTPS; plain HTTP is accepted only for a loopback host.
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) ||
