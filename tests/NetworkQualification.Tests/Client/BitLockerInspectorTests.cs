@@ -106,6 +106,5 @@ public class BitLockerInspectorTests
 
         Assert.Equal(1, await BitLockerInspector.RunElevatedWorkerAsync(outside));
         Assert.False(File.Exists(outside));
-
     }
 }
