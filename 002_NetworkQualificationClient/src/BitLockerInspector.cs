@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Management;
 using System.Runtime.InteropServices;
@@ -89,17 +88,7 @@ public static class BitLockerInspector
         var resultPath = Path.Combine(workingDirectory, $"bitlocker-{Guid.NewGuid():N}.json");
         try
         {
-            var startInfo = new ProcessStartInfo(Environment.ProcessPath
-                ?? throw new InvalidOperationException("The application executable path could not be determined."))
-            {
-                UseShellExecute = true,
-                Verb = "runas",
-                WindowStyle = ProcessWindowStyle.Hidden,
-            };
-            startInfo.ArgumentList.Add("--bitlocker-scan");
-            startInfo.ArgumentList.Add(resultPath);
-            using var process = Process.Start(startInfo)
-                ?? throw new InvalidOperationException("The disk-encryption check could not be started.");
+            using var process = CleanupLaunchCoordinator.StartElevatedWorker("--bitlocker-scan", resultPath, "disk-encryption check");
             await process.WaitForExitAsync(cancellationToken);
             if (!File.Exists(resultPath))
                 throw new InvalidOperationException("The disk-encryption check ended without returning a result.");

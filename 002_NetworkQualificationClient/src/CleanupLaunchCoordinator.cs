@@ -55,21 +55,7 @@ public static class CleanupLaunchCoordinator
 
         try
         {
-            var startInfo = new ProcessStartInfo(
-                Environment.ProcessPath
-                    ?? throw new InvalidOperationException("The application executable path could not be determined."))
-            {
-                UseShellExecute = true,
-                Verb = "runas",
-                WindowStyle = ProcessWindowStyle.Normal,
-            };
-            startInfo.ArgumentList.Add("--srw-cleanup");
-            startInfo.ArgumentList.Add(requestPath);
-
-            // The "runas" verb needs UseShellExecute, which shows the UAC prompt and starts this
-            // same executable as the elevated worker.
-            using var process = Process.Start(startInfo)
-                ?? throw new InvalidOperationException("The elevated cleanup process could not be started.");
+            using var process = StartElevatedWorker("--srw-cleanup", requestPath, "cleanup");
             await process.WaitForExitAsync(cancellationToken);
             // The worker writes the status file only once the request has been read, so its
             // absence means the worker failed before that or never ran.
@@ -183,6 +169,29 @@ public static class CleanupLaunchCoordinator
         {
             TryDelete(requestPath);
         }
+    }
+
+    /// <summary>
+    /// Starts this same executable as an elevated worker with its argument and file path; a
+    /// declined prompt surfaces as Win32Exception 1223.
+    /// </summary>
+    internal static Process StartElevatedWorker(string argument, string path, string what)
+    {
+        var startInfo = new ProcessStartInfo(
+            Environment.ProcessPath
+                ?? throw new InvalidOperationException("The application executable path could not be determined."))
+        {
+            UseShellExecute = true,
+            Verb = "runas",
+            WindowStyle = ProcessWindowStyle.Normal,
+        };
+        startInfo.ArgumentList.Add(argument);
+        startInfo.ArgumentList.Add(path);
+
+        // The "runas" verb needs UseShellExecute, which shows the UAC prompt and starts this
+        // same executable as the elevated worker.
+        return Process.Start(startInfo)
+            ?? throw new InvalidOperationException($"The elevated {what} process could not be started.");
     }
 
     private static async Task WriteStatusAsync(

@@ -59,17 +59,7 @@ public static class ScreenAgentInstallCoordinator
 
         try
         {
-            var startInfo = new ProcessStartInfo(Environment.ProcessPath
-                ?? throw new InvalidOperationException("The application executable path could not be determined."))
-            {
-                UseShellExecute = true,
-                Verb = "runas",
-                WindowStyle = ProcessWindowStyle.Hidden,
-            };
-            startInfo.ArgumentList.Add("--screenagent-install");
-            startInfo.ArgumentList.Add(requestPath);
-            using var process = Process.Start(startInfo)
-                ?? throw new InvalidOperationException("The elevated ScreenAgent process could not be started.");
+            using var process = CleanupLaunchCoordinator.StartElevatedWorker("--screenagent-install", requestPath, "ScreenAgent");
 
             // The worker cannot report through a pipe across elevation, so its progress file is
             // polled and each new phase is passed on.
