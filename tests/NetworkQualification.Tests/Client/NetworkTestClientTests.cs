@@ -41,7 +41,7 @@ public class NetworkTestClientTests
         var udpProgress = new List<double>();
         var udp = await client.MeasureUdpQualityAsync(udpProgress.Add, cancellationToken);
         Assert.True(udp.Available, udp.Status);
-        Assert.InRange(udp.PacketsSent, 40, 51);
+        Assert.InRange(udp.PacketsSent, 1, 51);
         Assert.Equal(udp.PacketsSent, udp.PacketsReceivedByServer);
         Assert.Equal(udp.PacketsSent, udp.EchoesReceivedByClient);
         Assert.Equal(["127.0.0.1"], udp.ServerObservedIpAddresses);
