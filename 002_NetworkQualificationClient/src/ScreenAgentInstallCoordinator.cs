@@ -392,9 +392,10 @@ public static class ScreenAgentInstallCoordinator
         }
     }
 
-    private static async Task WriteJsonAsync<T>(string path, T value)
+    internal static async Task WriteJsonAsync<T>(string path, T value)
     {
-        await using var stream = File.Create(path);
+        // The launcher polls the progress file while the worker writes it, so the reader is let in.
+        await using var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read | FileShare.Delete);
         await JsonSerializer.SerializeAsync(stream, value, JsonOptions);
     }
 }

@@ -47,7 +47,7 @@ public partial class SupportWindow : Window
         SupportEmailTextBox.Text = email ?? string.Empty;
         var diagnostics = page == SupportPage.Diagnostics;
         DiagnosticsOptions.Visibility = diagnostics ? Visibility.Visible : Visibility.Collapsed;
-        foreach (var element in new FrameworkElement[] { EncryptionTool, WindowsAppTool, NrtcScreenAgentTool, CleanupTool })
+        foreach (var element in new FrameworkElement[] { EncryptionTool, WindowsAppTool, WhenIWorkTool, NrtcScreenAgentTool, CleanupTool })
             element.Visibility = diagnostics ? Visibility.Collapsed : Visibility.Visible;
         PageHeading.Text = diagnostics ? "Diagnostics" : "Support Tools";
         Title = $"Dalvobex Mission Control - {PageHeading.Text}";
@@ -567,6 +567,9 @@ public partial class SupportWindow : Window
         // navigation in CloseButton_Click.
         CloseButton.Content = running ? "Cancel" : HostWindow is null ? "Close" : "Home";
     }
+
+    private void WhenIWorkButton_Click(object sender, RoutedEventArgs e)
+        => new WhenIWorkConnectionWindow { Owner = DialogOwner }.ShowDialog();
 
     private void RepairWindowsAppButton_Click(object sender, RoutedEventArgs e)
         => OpenWindowsAppRepair();

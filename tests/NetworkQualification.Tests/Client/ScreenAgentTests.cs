@@ -100,4 +100,16 @@ public class ScreenAgentTests
         Assert.Equal(["fail", "fail", "fail"], failed.Select(check => check.Status));
         Assert.False(ScreenAgentInstallCoordinator.BuildReport(request, DateTimeOffset.UtcNow, 1603, null, failed).Success);
     }
+
+    [Fact]
+    public async Task TheWorkerRewritesItsProgressFileWhileTheLauncherReadsIt()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "screenagent-x.progress.json");
+        await ScreenAgentInstallCoordinator.WriteJsonAsync(path, new ScreenAgentInstallProgress("Downloading", "", 10));
+
+        // The launcher's poll holds the file open as ReadJsonAsync opens it.
+        await using var reader = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        await ScreenAgentInstallCoordinator.WriteJsonAsync(path, new ScreenAgentInstallProgress("Configuring", "", 80));
+        Assert.Contains("Configuring", await new StreamReader(reader).ReadToEndAsync());
+    }
 }
