@@ -167,7 +167,8 @@ public static class CleanupLaunchCoordinator
         }
         finally
         {
-            TryDelete(requestPath);
+            // Only a path that passed validation is deleted; statusPath is set right after it does.
+            if (statusPath is not null) TryDelete(requestPath);
         }
     }
 

@@ -194,10 +194,11 @@ public partial class MainWindow : Window
                 reliability,
                 clientVersion);
             // The receipt is saved only after the server returns a decision, because its file name
-            // is the server's TestId. If saving fails, the result has still been submitted, but
-            // the generic error path below reports the test as not completed.
+            // is the server's TestId. Cancel no longer stops it then, as the result is already
+            // submitted. If saving fails, the generic error path below reports the test as not
+            // completed.
             var decision = await client.SubmitAsync(submission, cancellationToken);
-            await SaveReceiptAsync(submission, decision, cancellationToken);
+            await SaveReceiptAsync(submission, decision, CancellationToken.None);
             CompleteStage(StageResult);
 
             ShowResult(decision, hardware, latency, udpQuality, loadedLatency, throughput, reliability);

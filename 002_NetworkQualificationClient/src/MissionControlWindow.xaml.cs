@@ -62,7 +62,7 @@ public partial class MissionControlWindow : Window
                 RepairKind? target = resumed ?? requested;
                 if (target is null) return;
                 ToolsNav.IsChecked = true;
-                if (resumed == RepairKind.WindowsApp) _tools?.OpenWindowsAppRepair(true);
+                if (target == RepairKind.WindowsApp) _tools?.OpenWindowsAppRepair(true);
                 if (resumed == RepairKind.Nrtc && email is not null && _tools is not null)
                     await _tools.ResumeNrtcRepairAsync(email);
             }

@@ -149,7 +149,7 @@ internal static class ScheduleCalendar
             calendarBody.Children.Add(line);
             calendarBody.Children.Add(new TextBlock
             {
-                Text = first.AddMinutes(minute).ToString("t"),
+                Text = dates[0].AddMinutes(minute).ToString("t"),
                 Foreground = Muted,
                 FontSize = 11,
                 TextAlignment = TextAlignment.Right,

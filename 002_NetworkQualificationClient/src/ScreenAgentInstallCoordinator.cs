@@ -126,7 +126,9 @@ public static class ScreenAgentInstallCoordinator
         }
         finally
         {
-            try { File.Delete(requestPath); } catch (IOException) { }
+            // Only a path that passed validation is deleted; statusPath is set right after it does.
+            if (statusPath is not null)
+                try { File.Delete(requestPath); } catch (IOException) { }
         }
     }
 

@@ -202,8 +202,9 @@ public static partial class SrwCleanupEngine
         }
 
         // 1605 and 1614 are accepted alongside 0 so a product that is already gone or already
-        // uninstalled still counts as Completed instead of Failed.
-        var accepted = result.ExitCode is 0 or 1605 or 1614;
+        // uninstalled still counts as Completed instead of Failed; 3010 is a removal that only
+        // waits for the restart that /norestart held back.
+        var accepted = result.ExitCode is 0 or 1605 or 1614 or 3010;
         return accepted
             ? Completed("Application", application.DisplayName, $"Uninstaller exit code {result.ExitCode}")
             : Failed("Application", application.DisplayName, result.Detail);
@@ -286,7 +287,7 @@ public static partial class SrwCleanupEngine
             cancellationToken);
     }
 
-    private static async Task<ProcessResult> RunProcessAsync(
+    internal static async Task<ProcessResult> RunProcessAsync(
         string fileName,
         IReadOnlyList<string> arguments,
         TimeSpan timeout,
@@ -319,7 +320,17 @@ public static partial class SrwCleanupEngine
             // fills while nobody reads it, the child blocks and would hit the timeout.
             var standardOutput = process.StandardOutput.ReadToEndAsync(timeoutSource.Token);
             var standardError = process.StandardError.ReadToEndAsync(timeoutSource.Token);
-            await process.WaitForExitAsync(timeoutSource.Token);
+            try
+            {
+                await process.WaitForExitAsync(timeoutSource.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                // A child past its time limit or cancelled is stopped, not left running behind the
+                // cleanup.
+                process.Kill(entireProcessTree: true);
+                throw;
+            }
 
             // Standard error is preferred as the detail; standard output is used only when error
             // output is blank.
@@ -364,5 +375,5 @@ public static partial class SrwCleanupEngine
     [GeneratedRegex("\"(?<quoted>[^\"]*)\"|(?<plain>[^\\s]+)")]
     private static partial Regex CommandLineArgumentRegex();
 
-    private sealed record ProcessResult(int ExitCode, string Detail);
+    internal sealed record ProcessResult(int ExitCode, string Detail);
 }

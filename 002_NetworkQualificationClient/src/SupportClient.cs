@@ -176,10 +176,11 @@ public sealed class SupportClient : IDisposable
             return;
         }
 
-        // A failed call must have a JSON body with an "error" field. An empty or non-JSON body
-        // makes this read throw its own exception, and the status-code message below is never
-        // reached.
-        var error = await response.Content.ReadFromJsonAsync<ApiError>(cancellationToken);
+        // A failed call may carry a JSON body with an "error" field; an empty or non-JSON body
+        // falls back to the status-code message below.
+        ApiError? error = null;
+        try { error = await response.Content.ReadFromJsonAsync<ApiError>(cancellationToken); }
+        catch (System.Text.Json.JsonException) { }
         // Both branches throw InvalidOperationException, so callers see the server's error text
         // when the server sent one.
         throw new InvalidOperationException(error?.Error ?? $"The server returned {response.StatusCode}.");

@@ -104,6 +104,7 @@ public partial class SupportWindow : Window
 
     private async void RunButton_Click(object sender, RoutedEventArgs e)
     {
+        if (IsBusy) return;
         var cleanupRequested = CleanupCheck.IsChecked == true;
         if (!MailAddress.TryCreate(SupportEmailTextBox.Text, out _))
         {
@@ -594,10 +595,10 @@ public partial class SupportWindow : Window
 
     private static void TryDeleteDirectory(string? path)
     {
-        // Only IOException is swallowed. Other errors, such as denied access, propagate out of the
-        // finally block in RunButton_Click.
+        // A locked or read-only file is left behind rather than thrown out of the finally block in
+        // RunButton_Click, which would skip the rest of it and end the app.
         try { if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(path)) Directory.Delete(path, true); }
-        catch (IOException) { }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
     }
 
     /// <summary>
