@@ -385,7 +385,16 @@ public static partial class SupportBundleCollector
         // Standard error is read while the process runs, not after it exits. If wevtutil writes
         // more than the pipe buffer holds, waiting first would block both sides.
         var errorTask = process.StandardError.ReadToEndAsync(cancellationToken);
-        await process.WaitForExitAsync(cancellationToken);
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled collection stops the export instead of leaving it running.
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
         var error = await errorTask;
         return process.ExitCode == 0 ? null : (string.IsNullOrWhiteSpace(error) ? "Event log export failed." : error.Trim());
     }
