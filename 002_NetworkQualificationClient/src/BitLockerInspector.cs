@@ -1,10 +1,7 @@
-using System.Buffers.Binary;
 using System.ComponentModel;
-using System.IO.Compression;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.Win32;
 
 namespace NetworkQualification.Client;

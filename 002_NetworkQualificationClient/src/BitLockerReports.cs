@@ -1,13 +1,3 @@
-using System.Management;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using NetworkQualification.Contracts;
-
-#pragma warning disable CA1416
-
 namespace NetworkQualification.Client;
 
 /// <summary>

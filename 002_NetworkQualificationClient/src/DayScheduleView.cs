@@ -2,14 +2,9 @@ using NetworkQualification.Contracts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Automation.Peers;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
 using System.Windows.Media;
-using System.Windows.Threading;
 
 namespace NetworkQualification.Client;
 

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using NetworkQualification.Contracts;
 
 namespace NetworkQualification.Client;
 

@@ -1,9 +1,7 @@
-using System.Security.Principal;
 using System.Reflection;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Mail;
-using System.ServiceProcess;
 using System.Windows;
 using NetworkQualification.Contracts;
 
