@@ -40,15 +40,12 @@ public sealed record QualificationPolicy
 
 /// <summary>
 /// NewHire is the full qualification with an invitation token; QuickPreshift is the short check for
-/// a registered email. The later names are the ones the desktop windows use for the same two scans.
+/// a registered email.
 /// </summary>
 public enum ScanMode
 {
     NewHire,
     QuickPreshift,
-    Full = NewHire,
-    Manual = NewHire,
-    Quick = QuickPreshift,
 }
 
 public sealed record UdpProbeConfiguration(

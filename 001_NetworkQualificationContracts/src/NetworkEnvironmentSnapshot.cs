@@ -3,8 +3,7 @@ using System.Collections.Generic;
 namespace NetworkQualification.Contracts;
 
 /// <summary>
-/// Unavailable is the name the evaluator reviews for a connection that could not be classified,
-/// which the inspector reports as Unknown.
+/// Unknown is a connection the inspector could not classify; the evaluator sends it to review.
 /// </summary>
 public enum ConnectionKind
 {
@@ -13,7 +12,6 @@ public enum ConnectionKind
     WiFi,
     Mobile,
     Other,
-    Unavailable = Unknown,
 }
 
 /// <summary>

@@ -29,10 +29,7 @@ public sealed record QualificationSubmission(
     ReliabilityMetrics Reliability,
     string ClientVersion);
 
-/// <summary>
-/// Pass, ConditionalPass and Fail are the result window's names for Passed, PassedWithWarnings and
-/// Failed; Superseded marks a result that a later test replaced.
-/// </summary>
+/// <summary>Superseded marks a result that a later test replaced.</summary>
 public enum QualificationOutcome
 {
     Passed,
@@ -40,9 +37,6 @@ public enum QualificationOutcome
     Unknown,
     Failed,
     Superseded,
-    Pass = Passed,
-    ConditionalPass = PassedWithWarnings,
-    Fail = Failed,
 }
 
 public sealed record QualificationDecision(
@@ -100,7 +94,7 @@ public static class QualificationEvaluator
         {
             recommendations.Add("The test was completed over Wi-Fi; wired Ethernet is strongly recommended.");
         }
-        if (submission.Environment.Connection == ConnectionKind.Unavailable)
+        if (submission.Environment.Connection == ConnectionKind.Unknown)
         {
             reviews.Add("The active network connection could not be classified.");
         }

@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         SupportButton.Visibility = Visibility.Collapsed;
     }
 
-    public MainWindow(ScanMode mode = ScanMode.Full)
+    public MainWindow(ScanMode mode = ScanMode.NewHire)
     {
         InitializeComponent();
         _mode = mode;
@@ -87,11 +87,11 @@ public partial class MainWindow : Window
         // Only the email format is checked here; whether the address is registered is up to the
         // server.
         if (!System.Net.Mail.MailAddress.TryCreate(EmailTextBox.Text, out _) ||
-            (_mode == ScanMode.Full && string.IsNullOrWhiteSpace(InvitationTokenBox.Password)))
+            (_mode == ScanMode.NewHire && string.IsNullOrWhiteSpace(InvitationTokenBox.Password)))
         {
             MessageBox.Show(
                 DialogOwner,
-                _mode == ScanMode.Full
+                _mode == ScanMode.NewHire
                     ? "Enter a valid email address and invitation token."
                     : "Enter your registered email address.",
                 "Check your details");
@@ -323,14 +323,14 @@ public partial class MainWindow : Window
         ThroughputMetrics throughput,
         ReliabilityMetrics reliability)
     {
-        ResultHeading.Text = decision.Outcome == QualificationOutcome.ConditionalPass
+        ResultHeading.Text = decision.Outcome == QualificationOutcome.PassedWithWarnings
             ? "Conditional pass"
             : decision.Outcome.ToString();
-        // Quick scans collapse the outcome into ready or needs attention; Pass and ConditionalPass
-        // both count as ready. This overrides the heading set just above.
+        // Quick scans collapse the outcome into ready or needs attention; Passed and
+        // PassedWithWarnings both count as ready. This overrides the heading set just above.
         if (_mode == ScanMode.QuickPreshift)
         {
-            ResultHeading.Text = decision.Outcome is QualificationOutcome.Pass or QualificationOutcome.ConditionalPass
+            ResultHeading.Text = decision.Outcome is QualificationOutcome.Passed or QualificationOutcome.PassedWithWarnings
                 ? "Quick scan: ready"
                 : "Quick scan: needs attention";
         }
@@ -357,8 +357,8 @@ public partial class MainWindow : Window
             $"on {hardware.SystemDrive}\n" +
             $"Audio devices: {FormatAudioDevices(hardware.AudioDevices)}";
         ReasonsList.ItemsSource = decision.Reasons;
-        // Superseded is styled the same as Fail because neither result can be relied on.
-        bool failed = decision.Outcome is QualificationOutcome.Fail
+        // Superseded is styled the same as Failed because neither result can be relied on.
+        bool failed = decision.Outcome is QualificationOutcome.Failed
             or QualificationOutcome.Superseded;
         // SetResourceReference keeps these brushes tracking theme resource changes, which a
         // one-time resource lookup would not.

@@ -147,7 +147,7 @@ public partial class MissionControlWindow : Window
             {
                 if (section is "Scan" or "Quick")
                 {
-                    var window = new MainWindow(section == "Quick" ? ScanMode.Quick : ScanMode.Manual)
+                    var window = new MainWindow(section == "Quick" ? ScanMode.QuickPreshift : ScanMode.NewHire)
                     { HostWindow = this, OpenSupport = () => ToolsNav.IsChecked = true };
                     window.HideWorkflowSidebar();
                     if (section == "Quick") _quick = window;
@@ -158,7 +158,7 @@ public partial class MissionControlWindow : Window
                 }
                 else if (section is "Tools" or "Diagnostics")
                 {
-                    var preferredPage = section == "Tools" ? SupportPage.Dashboard : SupportPage.Connectivity;
+                    var preferredPage = section == "Tools" ? SupportPage.Tools : SupportPage.Diagnostics;
                     var page = new SupportWindow(Environment.GetEnvironmentVariable("NETWORK_TEST_SERVER")
                             ?? MainWindow.GetDefaultServerUrl(), _email, preferredPage)
                     { HostWindow = this, NavigateHome = () => HomeNav.IsChecked = true };

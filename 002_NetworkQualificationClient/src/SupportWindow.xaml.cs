@@ -7,16 +7,10 @@ using NetworkQualification.Contracts;
 
 namespace NetworkQualification.Client;
 
-/// <summary>
-/// Dashboard and Connectivity are the names Mission Control's sections open the Tools and
-/// Diagnostics pages by.
-/// </summary>
 public enum SupportPage
 {
     Tools,
     Diagnostics,
-    Dashboard = Tools,
-    Connectivity = Diagnostics,
 }
 
 public partial class SupportWindow : Window

@@ -28,7 +28,7 @@ public class NetworkTestClientTests
         using var client = new NetworkTestClient(server.Url);
         var cancellationToken = Timeout();
 
-        var session = await client.StartSessionAsync(new StartSessionRequest(Invited, Invitation, "test", ScanMode.Full), cancellationToken);
+        var session = await client.StartSessionAsync(new StartSessionRequest(Invited, Invitation, "test", ScanMode.NewHire), cancellationToken);
         Assert.Equal(ScanMode.NewHire, session.Mode);
 
         var latencyProgress = new List<int>();
@@ -83,7 +83,7 @@ public class NetworkTestClientTests
         await using var server = await StubServer.StartAsync();
         using var client = new NetworkTestClient(server.Url);
 
-        var session = await client.StartSessionAsync(new StartSessionRequest("agent@example.com", "", "test", ScanMode.Quick), Timeout());
+        var session = await client.StartSessionAsync(new StartSessionRequest("agent@example.com", "", "test", ScanMode.QuickPreshift), Timeout());
 
         Assert.Equal(ScanMode.QuickPreshift, session.Mode);
         Assert.Equal("dalvobex-quick-1", session.Policy.Version);
@@ -102,7 +102,7 @@ public class NetworkTestClientTests
             client.StartSessionAsync(new StartSessionRequest(Invited, "INVITE-WRONG", "test"), Timeout()));
         Assert.Equal("The invitation token is not valid for this email address.", wrongToken.Message);
         var unregistered = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            client.StartSessionAsync(new StartSessionRequest("stranger@example.com", "", "test", ScanMode.Quick), Timeout()));
+            client.StartSessionAsync(new StartSessionRequest("stranger@example.com", "", "test", ScanMode.QuickPreshift), Timeout()));
         Assert.Equal("This email address is not registered for quick checks.", unregistered.Message);
     }
 
