@@ -43,8 +43,7 @@ public partial class App : Application
         MainWindow = window;
         // Repair resume is queued on a plain start or when the arguments name a repair; other
         // arguments open the window without it.
-        if (window is not null &&
-            (e.Args.Length == 0 || RepairRestart.RequestedRepair(e.Args) is not null))
+        if (e.Args.Length == 0 || RepairRestart.RequestedRepair(e.Args) is not null)
             window.QueueRepairResume(RepairRestart.RequestedRepair(e.Args));
         window.Show();
     }

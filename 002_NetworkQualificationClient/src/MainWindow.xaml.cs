@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             // over it.
             var throughputResult = await client.MeasureThroughputAsync(
                 latency,
-                progress => UpdateThroughputProgress(progress),
+                UpdateThroughputProgress,
                 cancellationToken);
             var throughput = throughputResult.Throughput;
             var loadedLatency = throughputResult.LoadedLatency;

@@ -227,8 +227,7 @@ public static partial class SrwCleanupEngine
             return null;
         }
 
-        var rawArguments = match.Groups["arguments"].Value;
-        return (executable, SplitCommandLine(rawArguments));
+        return (executable, SplitCommandLine(match.Groups["arguments"].Value));
     }
 
     /// <summary>
