@@ -19,9 +19,9 @@ public sealed record ScreenAgentState(ScreenAgentProfileKind Profile, string? In
 public static partial class ScreenAgentScanner
 {
     private const string UninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-    private const string FrameworkName = ".NET Framework 4+";
+    internal const string FrameworkName = ".NET Framework 4+";
 
-    /// <summary>The two config files, as SupportBundleCollector collects them.</summary>
+    /// <summary>The two config files; SupportBundleCollector collects them too.</summary>
     internal const string IniPath = @"C:\NICE-InContact\ScreenAgent\configFile.ini";
     internal static string JsonPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ScreenAgent", "config.json");

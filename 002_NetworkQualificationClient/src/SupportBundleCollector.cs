@@ -151,8 +151,8 @@ public static partial class SupportBundleCollector
                 var roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 var screenAgentFiles = new[]
                 {
-                    (Source: @"C:\NICE-InContact\ScreenAgent\configFile.ini", Archive: "screenagent/configFile.ini", Redact: true),
-                    (Source: Path.Combine(roaming, "ScreenAgent", "config.json"), Archive: "screenagent/config.json", Redact: true),
+                    (Source: ScreenAgentScanner.IniPath, Archive: "screenagent/configFile.ini", Redact: true),
+                    (Source: ScreenAgentScanner.JsonPath, Archive: "screenagent/config.json", Redact: true),
                     (Source: Path.Combine(roaming, "ScreenAgent", "logs", "ScreenAgent.log"), Archive: "screenagent/ScreenAgent.log", Redact: false)
                 };
                 foreach (var file in screenAgentFiles)

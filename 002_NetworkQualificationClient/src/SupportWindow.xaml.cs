@@ -416,7 +416,7 @@ public partial class SupportWindow : Window
             var connectivity = await ScreenAgentScanner.CheckConnectivityAsync(manifest, cancellationToken);
             // First throws if the connectivity results contain no entry with this exact name,
             // which ends the run with that message.
-            var framework = connectivity.First(item => item.Name == ".NET Framework 4+");
+            var framework = connectivity.First(item => item.Name == ScreenAgentScanner.FrameworkName);
             if (framework.Status == "fail")
                 throw new InvalidOperationException(".NET Framework 4 or newer is required by NICE ScreenAgent and was not detected. Install it before continuing.");
             // Warnings do not stop the install. They only add a firewall note to the Nations
